@@ -1,0 +1,110 @@
+namespace GaltaVik.Properties {
+    /// <summary>
+    ///   Класс ресурса со строгой типизацией для поиска локализованных строк и пр.
+    /// </summary>
+    // Этот класс создан автоматически классом StronglyTypedResourceBuilder
+    // с помощью такого средства, как ResGen или Visual Studio.
+    // Чтобы добавить или удалить член, измените файл ресурсов и перезапустите ResGen
+    // с параметром /str или перестройте свой VS-проект.
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "15.0.0.0")]
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    internal class Resources {
+        
+        private static global::System.Resources.ResourceManager resourceMan;
+        
+        private static global::System.Globalization.CultureInfo resourceCulture;
+        
+        [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
+        internal Resources() {
+        }
+        
+        /// <summary>
+        ///   Возвращает кэшированный экземпляр ResourceManager, использованный этим классом.
+        /// </summary>
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static global::System.Resources.ResourceManager ResourceManager {
+            get {
+                if (object.ReferenceEquals(resourceMan, null)) {
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("GaltaVik.Properties.Resources", typeof(Resources).Assembly);
+                    resourceMan = temp;
+                }
+                return resourceMan;
+            }
+        }
+        
+        /// <summary>
+        ///   Перезаписывает свойство CurrentUICulture текущего потока для всех
+        ///   обращений к ресурсу с помощью этого класса ресурса со строгой типизацией.
+        /// </summary>
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static global::System.Globalization.CultureInfo Culture {
+            get {
+                return resourceCulture;
+            }
+            set {
+                resourceCulture = value;
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованный ресурс типа System.Drawing.Bitmap.
+        /// </summary>
+        internal static System.Drawing.Bitmap sbndmain16 {
+            get {
+                object obj = ResourceManager.GetObject("sbnd-main-16", resourceCulture);
+                return ((global::System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованный ресурс типа System.Drawing.Bitmap.
+        /// </summary>
+        internal static System.Drawing.Bitmap sbndmain32 {
+            get {
+                object obj = ResourceManager.GetObject("sbnd-main-32", resourceCulture);
+                return ((global::System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованный ресурс типа System.Drawing.Bitmap.
+        /// </summary>
+        internal static System.Drawing.Bitmap sbndpick16 {
+            get {
+                object obj = ResourceManager.GetObject("sbnd-pick-16", resourceCulture);
+                return ((global::System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованный ресурс типа System.Drawing.Bitmap.
+        /// </summary>
+        internal static System.Drawing.Bitmap sbndpick32 {
+            get {
+                object obj = ResourceManager.GetObject("sbnd-pick-32", resourceCulture);
+                return ((global::System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованный ресурс типа System.Drawing.Bitmap.
+        /// </summary>
+        internal static System.Drawing.Bitmap sbndall16 {
+            get {
+                object obj = ResourceManager.GetObject("sbnd-all-16", resourceCulture);
+                return ((global::System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованный ресурс типа System.Drawing.Bitmap.
+        /// </summary>
+        internal static System.Drawing.Bitmap sbndall32 {
+            get {
+                object obj = ResourceManager.GetObject("sbnd-all-32", resourceCulture);
+                return ((global::System.Drawing.Bitmap)(obj));
+            }
+        }
+    }
+}
