@@ -76,7 +76,7 @@ namespace GaltaVik
 
                 if (fnPtr != IntPtr.Zero)
                 {
-                    return (IsWow64ProcessDelegate)Marshal.GetDelegateForFunctionPointer((IntPtr)fnPtr, typeof(IsWow64ProcessDelegate));
+                    return (IsWow64ProcessDelegate)Marshal.GetDelegateForFunctionPointer(fnPtr, typeof(IsWow64ProcessDelegate));
                 }
             }
 
@@ -214,8 +214,7 @@ namespace GaltaVik
             TotalBoundaryHelpFileName = GetString(0);
 
             string mode = "86";
-            bool is64 = IsOS64Bit();
-            if (is64 == true)
+            if (IsOS64Bit())
             {
                 mode = "64";
             }
@@ -243,7 +242,7 @@ namespace GaltaVik
             else
             {
                 string greeting =  GetString(10).Replace("%s1", m_ArxModulePath);
-                MessageBoxResult result = MessageBox.Show(greeting, GetString(5), MessageBoxButton.OK, MessageBoxImage.Warning); 
+                MessageBox.Show(greeting, GetString(5), MessageBoxButton.OK, MessageBoxImage.Warning); 
             }
 
             DocumentCollection app = Application.DocumentManager;
@@ -262,7 +261,7 @@ namespace GaltaVik
 
                 InitializeRibbon();
             }
-            catch (System.Exception Ex)
+            catch (System.Exception)
             {
                 // onPalletCreated only hooks WorkspaceLoaded, so the panel is added on the next
                 // workspace load or first document, not at once.
@@ -302,8 +301,6 @@ namespace GaltaVik
 
             public void Execute(object parameter)
             {
-                var doc = Application.DocumentManager.MdiActiveDocument;
-
                 // Only RibbonButton items are handled; other parameters are ignored.
                 if (!(parameter is RibbonButton))
                 {
@@ -311,19 +308,19 @@ namespace GaltaVik
                 }
 
                 RibbonButton buttonCommand = parameter as RibbonButton;
-                if (((RibbonItem)(parameter as RibbonButton)).Id == Btn1Id)
+                if (buttonCommand.Id == Btn1Id)
                 {
                     // The trailing space acts as Enter to run the command; it goes to the active
                     // document and echoes on the command line.
                     Application.DocumentManager.MdiActiveDocument.SendStringToExecute("_SBND ", true, false, true);
                 }
 
-                if (((RibbonItem)buttonCommand).Id == Btn2Id)
+                if (buttonCommand.Id == Btn2Id)
                 {
                     Application.DocumentManager.MdiActiveDocument.SendStringToExecute("_SBND_PICK ", true, false, true);
                 }
 
-                if (((RibbonItem)buttonCommand).Id == Btn3Id)
+                if (buttonCommand.Id == Btn3Id)
                 {
                     Application.DocumentManager.MdiActiveDocument.SendStringToExecute("_SBND_ALL ", true, false, true);
                 }
@@ -367,7 +364,7 @@ namespace GaltaVik
                 else if (UniversalLoader.CurrentRibbon.FindTab(TabId) == null)
                 {
                     RibbonTab newTab = new RibbonTab();
-                    newTab.Title = $"{m_AppBaseName}";
+                    newTab.Title = TabName;
                     newTab.Id = TabId;
                     newTab.Panels.Add(this.CreateRibbonPanel());
                     newTab.IsActive = false;
@@ -399,7 +396,7 @@ namespace GaltaVik
         {
             // Create RibbonPanelSource
             RibbonPanelSource panelSource = new RibbonPanelSource();
-            panelSource.Title = $"{m_AppBaseName}";
+            panelSource.Title = m_AppBaseName;
 
             // Create RibbonPanel
             RibbonPanel newPanel = new RibbonPanel();

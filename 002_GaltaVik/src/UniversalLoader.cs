@@ -90,7 +90,7 @@ namespace GaltaVik
             }
 
             bool isWow64;
-            bool retVal = fnDelegate.Invoke(Process.GetCurrentProcess().Handle, out isWow64);
+            bool retVal = fnDelegate(Process.GetCurrentProcess().Handle, out isWow64);
 
             if (retVal == false)
             {
@@ -254,15 +254,13 @@ namespace GaltaVik
             // null CurrentRibbon.
             if (IsPalleteCreated)
             {
-                Win.RibbonTab CapTab = null;
                 // The panel goes onto the tab with alias ID_ADDINSTAB when one exists. Otherwise
                 // it gets its own inactive tab. In both cases the existing-id check keeps repeated
                 // calls from adding a second copy.
-                CapTab = GetRibbonTab("ID_ADDINSTAB");
+                Win.RibbonTab CapTab = GetRibbonTab("ID_ADDINSTAB");
                 if (CapTab != null)
                 {
-                    Win.RibbonPanel CapPanel = CurrentRibbon.FindPanel(PanelId, false);
-                    if (CapPanel == null)
+                    if (CurrentRibbon.FindPanel(PanelId, false) == null)
                         CapTab.Panels.Add(CreateRibbonPanel());
                 }
                 else
@@ -436,8 +434,6 @@ namespace GaltaVik
 
             public void Execute(object parameter)
             {
-                // This local is not used. Each branch reads MdiActiveDocument again.
-                Document adDoc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                 if (parameter is Win.RibbonButton)
                 {
                     Win.RibbonButton button = parameter as Win.RibbonButton;
