@@ -213,10 +213,10 @@ namespace GaltaVik
 
             TotalBoundaryHelpFileName = GetString(0);
 
-            string mode = "86";
+            string osBitness = "86";
             if (IsOS64Bit())
             {
-                mode = "64";
+                osBitness = "64";
             }
 
             m_RootPath = GetModulePath();
@@ -227,7 +227,7 @@ namespace GaltaVik
                                                      m_RootPath,
                                                      m_AppBaseName,
                                                      Application.Version.Major,
-                                                     mode
+                                                     osBitness
                                                  });
             // The help path is absolute, as the Uri built from it in CreateRibbonPanel requires; a
             // relative path there would throw.
@@ -241,14 +241,14 @@ namespace GaltaVik
             }
             else
             {
-                string greeting =  GetString(10).Replace("%s1", m_ArxModulePath);
-                MessageBox.Show(greeting, GetString(5), MessageBoxButton.OK, MessageBoxImage.Warning); 
+                string errorMessageText =  GetString(10).Replace("%s1", m_ArxModulePath);
+                MessageBox.Show(errorMessageText, GetString(5), MessageBoxButton.OK, MessageBoxImage.Warning); 
             }
 
-            DocumentCollection app = Application.DocumentManager;
-            if (app != null)
+            DocumentCollection documentManager = Application.DocumentManager;
+            if (documentManager != null)
             {
-                app.DocumentCreated += onDocumentCreated;
+                documentManager.DocumentCreated += onDocumentCreated;
             }
 
             // Reading RibbonPaletteSet throws while the ribbon palette does not exist yet; the
@@ -307,20 +307,20 @@ namespace GaltaVik
                     return;
                 }
 
-                RibbonButton buttonCommand = parameter as RibbonButton;
-                if (buttonCommand.Id == Btn1Id)
+                RibbonButton button = parameter as RibbonButton;
+                if (button.Id == Btn1Id)
                 {
                     // The trailing space acts as Enter to run the command; it goes to the active
                     // document and echoes on the command line.
                     Application.DocumentManager.MdiActiveDocument.SendStringToExecute("_SBND ", true, false, true);
                 }
 
-                if (buttonCommand.Id == Btn2Id)
+                if (button.Id == Btn2Id)
                 {
                     Application.DocumentManager.MdiActiveDocument.SendStringToExecute("_SBND_PICK ", true, false, true);
                 }
 
-                if (buttonCommand.Id == Btn3Id)
+                if (button.Id == Btn3Id)
                 {
                     Application.DocumentManager.MdiActiveDocument.SendStringToExecute("_SBND_ALL ", true, false, true);
                 }
@@ -353,12 +353,12 @@ namespace GaltaVik
         {
             if (IsPalleteCreated)
             {
-                RibbonTab VALLEVEXDrawingarchTab = GetRibbonTab("ID_ADDINSTAB");
-                if (VALLEVEXDrawingarchTab != null)
+                RibbonTab addinsTab = GetRibbonTab("ID_ADDINSTAB");
+                if (addinsTab != null)
                 {
                     if (UniversalLoader.CurrentRibbon.FindPanel(PanelId, false) == null)
                     {
-                        VALLEVEXDrawingarchTab.Panels.Add(this.CreateRibbonPanel());
+                        addinsTab.Panels.Add(this.CreateRibbonPanel());
                     }
                 }
                 else if (UniversalLoader.CurrentRibbon.FindTab(TabId) == null)
@@ -469,17 +469,17 @@ namespace GaltaVik
             BlankLabel.Text = " ";
 
             // Pick and Build All stack in rows, split by row breaks.
-            var panel2 = new RibbonRowPanel();
-            panel2.Items.Add(ptButton);
-            panel2.Items.Add(new RibbonRowBreak());
-            panel2.Items.Add(allButton);
-            panel2.Items.Add(new RibbonRowBreak());
-            panel2.Items.Add(BlankLabel);
+            var rowPanel = new RibbonRowPanel();
+            rowPanel.Items.Add(ptButton);
+            rowPanel.Items.Add(new RibbonRowBreak());
+            rowPanel.Items.Add(allButton);
+            rowPanel.Items.Add(new RibbonRowBreak());
+            rowPanel.Items.Add(BlankLabel);
 
             // Add Items to PanelSource.Items
             panelSource.Items.Add(mainButton);
             panelSource.Items.Add(new Autodesk.Windows.RibbonSeparator());
-            panelSource.Items.Add(panel2);
+            panelSource.Items.Add(rowPanel);
             return newPanel;
 
         }

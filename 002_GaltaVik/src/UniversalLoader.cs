@@ -180,10 +180,10 @@ namespace GaltaVik
 
             TotalBoundaryHelpFileName = GetString(0);
 
-            string OS = "86";
+            string osBitness = "86";
             if (IsOS64Bit())
             {
-                OS = "64";
+                osBitness = "64";
             }
 
             m_RootPath = GetModulePath();
@@ -191,7 +191,7 @@ namespace GaltaVik
             // For a 64-bit OS and Application.Version.Major 20 this gives
             // "<root>\SuperBoundary20X64.arx". The suffix follows the OS bitness, not the process
             // bitness, so a 32-bit process on a 64-bit OS also asks for the X64 module.
-            m_ArxModulePath = string.Format("{0:S}\\{1:S}{2:D}X{3:S}.arx", m_RootPath, m_AppBaseName, Autodesk.AutoCAD.ApplicationServices.Core.Application.Version.Major, OS);
+            m_ArxModulePath = string.Format("{0:S}\\{1:S}{2:D}X{3:S}.arx", m_RootPath, m_AppBaseName, Autodesk.AutoCAD.ApplicationServices.Core.Application.Version.Major, osBitness);
             HelpFilePath = string.Format("{0:S}\\{1:S}", m_RootPath, TotalBoundaryHelpFileName);
 
             if (System.IO.File.Exists(m_ArxModulePath))
@@ -209,10 +209,10 @@ namespace GaltaVik
             }
 
             // The handler is attached only when a document manager is available.
-            DocumentCollection adDoc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
-            if(adDoc !=null)
+            DocumentCollection documentManager = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager;
+            if(documentManager !=null)
             { 
-                adDoc.DocumentCreated += new DocumentCollectionEventHandler(onDocumentCreated);
+                documentManager.DocumentCreated += new DocumentCollectionEventHandler(onDocumentCreated);
             }
             // When the ribbon palette set does not exist yet, reading it throws. The catch then
             // defers setup to RibbonPaletteSetCreated and leaves IsPalleteCreated false, so
@@ -257,11 +257,11 @@ namespace GaltaVik
                 // The panel goes onto the tab with alias ID_ADDINSTAB when one exists. Otherwise
                 // it gets its own inactive tab. In both cases the existing-id check keeps repeated
                 // calls from adding a second copy.
-                Win.RibbonTab CapTab = GetRibbonTab("ID_ADDINSTAB");
-                if (CapTab != null)
+                Win.RibbonTab addinsTab = GetRibbonTab("ID_ADDINSTAB");
+                if (addinsTab != null)
                 {
                     if (CurrentRibbon.FindPanel(PanelId, false) == null)
-                        CapTab.Panels.Add(CreateRibbonPanel());
+                        addinsTab.Panels.Add(CreateRibbonPanel());
                 }
                 else
                 {
@@ -374,16 +374,16 @@ namespace GaltaVik
            Win.RibbonLabel space = new Win.RibbonLabel();
             space.Text = " ";
 
-            Win.RibbonRowPanel rrp = new Win.RibbonRowPanel();
-            rrp.Items.Add(rowButton1);
-            rrp.Items.Add(new Win.RibbonRowBreak());
-            rrp.Items.Add(rowButton2);
-            rrp.Items.Add(new Win.RibbonRowBreak());
-            rrp.Items.Add(space);
+            Win.RibbonRowPanel rowPanel = new Win.RibbonRowPanel();
+            rowPanel.Items.Add(rowButton1);
+            rowPanel.Items.Add(new Win.RibbonRowBreak());
+            rowPanel.Items.Add(rowButton2);
+            rowPanel.Items.Add(new Win.RibbonRowBreak());
+            rowPanel.Items.Add(space);
 
             rps.Items.Add(mainButton);
             rps.Items.Add(new Win.RibbonSeparator());
-            rps.Items.Add(rrp);
+            rps.Items.Add(rowPanel);
 
             return newPanel;
         }
