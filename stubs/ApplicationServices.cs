@@ -28,12 +28,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public sealed class DocumentCollectionEventArgs : EventArgs
     {
-        public DocumentCollectionEventArgs(Document document)
-        {
-            Document = document;
-        }
-
-        public Document Document { get; }
     }
 
     /// <summary>The open drawings.</summary>
@@ -53,7 +47,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             Document document = new Document(fileName);
             documents.Add(document);
             MdiActiveDocument = document;
-            DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(document));
+            DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs());
             return document;
         }
     }

@@ -1,5 +1,4 @@
 // A stand-in for AutoCAD's managed API (Autodesk.AutoCAD.Runtime): not the host, only what the plug-in calls.
-using System.Collections.Generic;
 using System.IO;
 
 namespace Autodesk.AutoCAD.Runtime
@@ -19,12 +18,8 @@ namespace Autodesk.AutoCAD.Runtime
 
     public sealed class DynamicLinker
     {
-        private readonly List<string> loadedModules = new List<string>();
-
         /// <summary>The product's language; the host sets it, 1033 (English) until then.</summary>
         public int ProductLcid { get; set; } = 1033;
-
-        public IReadOnlyList<string> LoadedModules => loadedModules;
 
         /// <summary>Loading a file that is not there fails, as the host's load would.</summary>
         public void LoadModule(string fileName, bool printErrorMsg, bool loadAsSystem)
@@ -33,8 +28,6 @@ namespace Autodesk.AutoCAD.Runtime
             {
                 throw new FileNotFoundException("The module to load is not there.", fileName);
             }
-
-            loadedModules.Add(fileName);
         }
     }
 }
